@@ -16,11 +16,14 @@ namespace WorkAfterReboot
 			if(work.DetectSchedulerSettings())
 			{
                 // Order matters: both Set methods read SavedScheduler, so it must be deleted only
-                // after them, and the flag is set last.
+                // after them, and the flag is set last; when the scheduler fails to take the saved
+                // copy, both are skipped and the copy is kept.
                 work.SetTvsuScheduler();
-				work.SetScheduler();
-				work.DeleteRegistryEntries();
-				work.SetupFlag();
+				if(work.SetScheduler())
+				{
+					work.DeleteRegistryEntries();
+					work.SetupFlag();
+				}
 			}
 		}
 		
@@ -33,14 +36,22 @@ namespace WorkAfterReboot
 
 		private void SetupFlag()
 		{
+			RegistryKey rk = null;
 			try
 			{
 				// Any failure is swallowed, so the flag may stay unset without any output.
-				RegistryKey rk = Registry.LocalMachine.OpenSubKey(this.systemUpdate, true);
+				rk = Registry.LocalMachine.OpenSubKey(this.systemUpdate, true);
 				rk.SetValue("AppliedSchedulerPatch", "Yes");
 			}
 			catch(Exception)
 			{}
+			finally
+			{
+				if(rk != null)
+				{
+					rk.Close();
+				}
+			}
 		}
 		
 		private bool DetectSchedulerSettings()
@@ -133,7 +144,7 @@ namespace WorkAfterReboot
 			}
 		}
 		
-		private void SetScheduler()
+		private bool SetScheduler()
 		{
 			RegistryKey codeScheduler = null;
 			RegistryKey saveScheduler = null;
@@ -144,7 +155,7 @@ namespace WorkAfterReboot
 				if(saveScheduler != null)
 				{
 					// Throws if a saved value is missing or not numeric; the catch then skips the
-					// scheduler values and the reload together.
+					// scheduler values and the reload together, and returns false.
 					int runOn = int.Parse((String) saveScheduler.GetValue("RunOn"));
 					int runAt = int.Parse((String) saveScheduler.GetValue("RunAt"));
 					// The scheduler's entry takes integers, while the checker's own settings keep
@@ -164,6 +175,7 @@ namespace WorkAfterReboot
 			catch(Exception e)
 			{
 				Console.WriteLine(e.Message);
+				return false;
 			}
 			finally
 			{
@@ -176,6 +188,7 @@ namespace WorkAfterReboot
 					saveScheduler.Close();
 				}
 			}
+			return true;
 		}
 	}
 }

@@ -59,14 +59,14 @@ namespace WorkAfterReboot.Tests
 		}
 
 		[Fact]
-		public void SavedDayThatIsNoNumberReachesOnlyTheChecker()
+		public void SavedDayThatIsNoNumberReachesOnlyTheCheckerAndIsKept()
 		{
 			Seed("1", "x");
 			Run();
 			Assert.Equal("x", Value(Checker, "RunOn"));
 			Assert.Equal(1, Value(Task, "DayOfMonth"));
-			Assert.Null(Registry.LocalMachine.OpenSubKey(Saved));
-			Assert.Equal("Yes", Value(SystemUpdate, "AppliedSchedulerPatch"));
+			Assert.Equal("x", Value(Saved, "RunOn"));
+			Assert.Null(Value(SystemUpdate, "AppliedSchedulerPatch"));
 		}
 
 		// Lays the keys anew: the task entry on its present values, the checker's monthly schedule
