@@ -146,11 +146,11 @@ namespace WorkAfterReboot
 		
 		private bool SetScheduler()
 		{
-			RegistryKey codeScheduler = null;
+			RegistryKey schedulerRegistryKey = null;
 			RegistryKey saveScheduler = null;
 			try
 			{
-				codeScheduler = Registry.LocalMachine.OpenSubKey(this.scheduler, true);
+				schedulerRegistryKey = Registry.LocalMachine.OpenSubKey(this.scheduler, true);
 				saveScheduler = Registry.LocalMachine.OpenSubKey(this.savedScheduler, true);
 				if(saveScheduler != null)
 				{
@@ -160,9 +160,9 @@ namespace WorkAfterReboot
 					int runAt = int.Parse((String) saveScheduler.GetValue("RunAt"));
 					// The scheduler's entry takes integers, while the checker's own settings keep
 					// strings.
-					codeScheduler.SetValue("Mode", 8);
-					codeScheduler.SetValue("DayOfMonth", runOn);
-					codeScheduler.SetValue("Hour", runAt);
+					schedulerRegistryKey.SetValue("Mode", 8);
+					schedulerRegistryKey.SetValue("DayOfMonth", runOn);
+					schedulerRegistryKey.SetValue("Hour", runAt);
 
 					String reloadApp = @"Common Files\Evritra\Scheduler\reloadsched.exe";
 					reloadApp = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), reloadApp);
@@ -179,9 +179,9 @@ namespace WorkAfterReboot
 			}
 			finally
 			{
-				if(codeScheduler != null)
+				if(schedulerRegistryKey != null)
 				{
-					codeScheduler.Close();
+					schedulerRegistryKey.Close();
 				}
 				if(saveScheduler != null)
 				{
